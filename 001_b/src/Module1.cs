@@ -17,11 +17,12 @@ internal partial class Module1
 	[FixedAddressValueType]
 	internal static int domainReferenceCount;
 
+	// The exit lists are void**: Mono cannot load a pointer to a function pointer.
 	[FixedAddressValueType]
-	internal unsafe static delegate*<void> *__onexitbegin_app_domain;
+	internal unsafe static void** __onexitbegin_app_domain;
 
 	[FixedAddressValueType]
-	internal unsafe static delegate*<void> *__onexitend_app_domain;
+	internal unsafe static void** __onexitend_app_domain;
 
 	[FixedAddressValueType]
 	internal static uint __exit_list_size_app_domain;
@@ -59,12 +60,12 @@ internal partial class Module1
 	[SecurityCritical]
 	public static extern unsafe void* DecodePointer(void* _Ptr);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* malloc(uint size);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void free(void* memory);
@@ -73,7 +74,7 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern unsafe void* _getFiberPtrId();
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void _cexit();
@@ -83,7 +84,7 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void Sleep(uint milliseconds);
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void abort();
@@ -92,7 +93,7 @@ internal partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void __security_init_cookie();
 
-	[DllImport("", EntryPoint = "", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
@@ -740,7 +741,7 @@ internal partial class Module1
 			// 128 bytes sized for 32 slots of 4 bytes, with 32 recorded in ap. The stored pointer
 			// is encoded and must be decoded before use.
 			IntPtr table = Marshal.AllocHGlobal(128);
-			ao = (delegate*<void>*)EncodePointer(table.ToPointer());
+			ao = (void**)EncodePointer(table.ToPointer());
 			at = ao;
 			ap = 32u;
 			result = 1;
@@ -757,7 +758,7 @@ internal partial class Module1
 		if (AcquireDomain() == flag)
 		{
 			IntPtr table = Marshal.AllocHGlobal(128);
-			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(table.ToPointer());
+			__onexitbegin_app_domain = (void**)EncodePointer(table.ToPointer());
 			// Begin equal to end means the exit list is empty. The size field holds the 32-slot
 			// capacity.
 			__onexitend_app_domain = __onexitbegin_app_domain;

@@ -1,0 +1,82 @@
+using System.Runtime.InteropServices;
+
+namespace System.Runtime.CompilerServices
+{
+	// net48 lacks this attribute; the compiler and Mono only look for it by name.
+	[AttributeUsage(AttributeTargets.Method, Inherited = false)]
+	internal sealed class ModuleInitializerAttribute : Attribute
+	{
+	}
+}
+
+/// <summary>
+/// Native types of the module, opaque and sized like their native layouts.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+internal struct SMikkTSpaceContext
+{
+}
+
+[StructLayout(LayoutKind.Sequential, Size = 72)]
+internal struct STriInfo
+{
+}
+
+[StructLayout(LayoutKind.Sequential, Size = 16)]
+internal struct _GUID
+{
+}
+
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+internal struct _EXCEPTION_POINTERS
+{
+}
+
+[StructLayout(LayoutKind.Sequential, Size = 4)]
+internal struct LanguageSupport
+{
+}
+
+[StructLayout(LayoutKind.Sequential, Size = 4)]
+internal struct e
+{
+}
+
+internal class ThisModule
+{
+}
+
+internal enum Progress
+{
+	NotStarted,
+	Started,
+	Finished
+}
+
+internal enum __scrt_native_startup_state
+{
+	uninitialized,
+	initializing,
+	initialized
+}
+
+internal partial class Module1
+{
+	/// <summary>
+	/// The module's start: runs the load stages on first use of the assembly.
+	/// </summary>
+	[System.Runtime.CompilerServices.ModuleInitializer]
+	internal unsafe static void InitializeModule()
+	{
+		LanguageSupport languageSupport;
+		ConstructLanguageSupport(&languageSupport);
+		try
+		{
+			InitializeLanguageSupport(&languageSupport);
+		}
+		finally
+		{
+			DestroyLanguageSupport(&languageSupport);
+		}
+	}
+}

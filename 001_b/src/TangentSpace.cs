@@ -210,6 +210,11 @@ internal partial class Module1
 		}
 	}
 
+	internal unsafe static int CornerOf(int* v, int index)
+	{
+		return (v[0] == index) ? 0 : ((v[1] == index) ? 1 : 2);
+	}
+
 	internal unsafe static bool SamePosition(float* a, float* b)
 	{
 		return a[0] == b[0] && a[1] == b[1] && a[2] == b[2];
@@ -440,7 +445,7 @@ internal partial class Module1
 		int* info = (int*)(pTriInfos + iMyTriIndex);
 		int* group = pGroups + iGroup * 4;
 		int* v = piTriListIn + iMyTriIndex * 3;
-		int i = (v[0] == group[2]) ? 0 : ((v[1] == group[2]) ? 1 : 2);
+		int i = CornerOf(v, group[2]);
 		if (info[3 + i] != -1)
 		{
 			return;
@@ -518,18 +523,17 @@ internal partial class Module1
 					QuickSort(pMembers, 0, nrMembers - 1, 39871946u);
 				}
 				int l = 0;
-				while (l < nrUnique)
+				for (; l < nrUnique; l++)
 				{
 					int k = 0;
-					while (k < nrMembers && pSubGroupSizes[l] == nrMembers && pSubGroups[l * maxFaces + k] == pMembers[k])
+					while (pSubGroupSizes[l] == nrMembers && k < nrMembers && pSubGroups[l * maxFaces + k] == pMembers[k])
 					{
 						k++;
 					}
-					if (k == nrMembers && pSubGroupSizes[l] == nrMembers)
+					if (k == nrMembers)
 					{
 						break;
 					}
-					l++;
 				}
 				if (l == nrUnique)
 				{
@@ -541,8 +545,7 @@ internal partial class Module1
 					EvalTspace(pSubGroupTspace + l * 3, pMembers, nrMembers, piTriListIn, pTriInfos, pContext, group[2]);
 					nrUnique++;
 				}
-				int corner = (piTriListIn[f * 3] == group[2]) ? 0 : ((piTriListIn[f * 3 + 1] == group[2]) ? 1 : 2);
-				float* target = psTspace + (info[16] + corner) * 4;
+				float* target = psTspace + (info[16] + CornerOf(piTriListIn + f * 3, group[2])) * 4;
 				for (int k = 0; k < 3; k++)
 				{
 					target[k] = pSubGroupTspace[l * 3 + k];
@@ -579,7 +582,7 @@ internal partial class Module1
 				continue;
 			}
 			int* v = piTriListIn + f * 3;
-			int i = (v[0] == iVertexRepresentitive) ? 0 : ((v[1] == iVertexRepresentitive) ? 1 : 2);
+			int i = CornerOf(v, iVertexRepresentitive);
 			int i0 = v[(i > 0) ? (i - 1) : 2];
 			int i2 = v[(i < 2) ? (i + 1) : 0];
 			GetPosition(pContext, p, i0 >> 2, i0 & 3);

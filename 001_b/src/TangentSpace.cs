@@ -4,7 +4,7 @@ using System;
 /// The MikkTSpace tangent-space generator behind genTangSpaceDefault. A corner is named by the index
 /// face * 4 + vertex until welding points it at the first corner equal to it. STriInfo, as ints: 0..2
 /// the neighbour face per edge, 3..5 the group per corner, 6..8 and 9..11 the unit first order
-/// derivatives vOs and vOt, 14 the face, 15 the flags (1 degenerate, 4 groups with any, 8 orientation
+/// derivatives vOs and vOt, 15 the flags (1 degenerate, 4 groups with any, 8 orientation
 /// preserving), 16 the first of its three tangent spaces, which are four floats: xyz and the orientation.
 /// </summary>
 internal partial class Module1
@@ -41,7 +41,6 @@ internal partial class Module1
 				if (GetNumVerticesOfFace(pContext, f) == 3)
 				{
 					int* info = (int*)(pTriInfos + t);
-					info[14] = f;
 					info[15] = 0;
 					info[16] = t * 3;
 					for (int i = 0; i < 3; i++)

@@ -125,18 +125,18 @@ internal partial class Module1
 		ImportedSubmesh importedSubmesh = (ImportedSubmesh)((GCHandle)(IntPtr)(*(int*)((nint)context + 4))).Target;
 		// The face-local vertex number is mapped through VertexIndices into the shared VertexList.
 		Vector3 position = importedSubmesh.VertexList[importedSubmesh.FaceList[primnum].VertexIndices[vtxnum]].Position;
-		*pos = position[0];
-		*(float*)((nint)pos + 4) = position[1];
-		*(float*)((nint)pos + 8) = position[2];
+		pos[0] = position[0];
+		pos[1] = position[1];
+		pos[2] = position[2];
 	}
 
 	internal unsafe static void GetNormal(SMikkTSpaceContext* context, float* normal, int primnum, int vtxnum)
 	{
 		ImportedSubmesh importedSubmesh = (ImportedSubmesh)((GCHandle)(IntPtr)(*(int*)((nint)context + 4))).Target;
 		Vector3 vertexNormal = importedSubmesh.VertexList[importedSubmesh.FaceList[primnum].VertexIndices[vtxnum]].Normal;
-		*normal = vertexNormal[0];
-		*(float*)((nint)normal + 4) = vertexNormal[1];
-		*(float*)((nint)normal + 8) = vertexNormal[2];
+		normal[0] = vertexNormal[0];
+		normal[1] = vertexNormal[1];
+		normal[2] = vertexNormal[2];
 	}
 
 	/// <summary>
@@ -145,9 +145,9 @@ internal partial class Module1
 	internal unsafe static void GetTexCoord(SMikkTSpaceContext* context, float* uv, int primnum, int vtxnum)
 	{
 		ImportedSubmesh importedSubmesh = (ImportedSubmesh)((GCHandle)(IntPtr)(*(int*)((nint)context + 4))).Target;
-		float[] uV = importedSubmesh.VertexList[importedSubmesh.FaceList[primnum].VertexIndices[vtxnum]].UV;
-		*uv = uV[0];
-		*(float*)((nint)uv + 4) = uV[1];
+		float[] vertexUV = importedSubmesh.VertexList[importedSubmesh.FaceList[primnum].VertexIndices[vtxnum]].UV;
+		uv[0] = vertexUV[0];
+		uv[1] = vertexUV[1];
 	}
 
 	/// <summary>
@@ -157,7 +157,7 @@ internal partial class Module1
 	internal unsafe static void SetTSpaceBasic(SMikkTSpaceContext* context, float* tangentu, float sign, int primnum, int vtxnum)
 	{
 		ImportedSubmesh importedSubmesh = (ImportedSubmesh)((GCHandle)(IntPtr)(*(int*)((nint)context + 4))).Target;
-		Vector4 tangent = new Vector4(*tangentu, *(float*)((nint)tangentu + 4), *(float*)((nint)tangentu + 8), sign);
+		Vector4 tangent = new Vector4(tangentu[0], tangentu[1], tangentu[2], sign);
 		importedSubmesh.VertexList[importedSubmesh.FaceList[primnum].VertexIndices[vtxnum]].Tangent = tangent;
 	}
 
@@ -177,26 +177,12 @@ internal partial class Module1
 	internal static int FindGridCell(float fMin, float fMax, float fVal)
 	{
 		int cell = (int)(float)(((double)fVal - fMin) / ((double)fMax - fMin) * 2048.0);
-		int result;
 		if (cell < 2048)
 		{
-			int clamped;
-			if (cell >= 0)
-			{
-				clamped = cell;
-			}
-			else
-			{
-				clamped = 0;
-			}
-			result = clamped;
+			return (cell >= 0) ? cell : 0;
 		}
-		else
-		{
-			// A value at or above fMax lands in the last cell.
-			result = 2047;
-		}
-		return result;
+		// A value at or above fMax lands in the last cell.
+		return 2047;
 	}
 
 	/// <summary>
@@ -210,41 +196,28 @@ internal partial class Module1
 		// Pivot index is iLeft + (mixed seed % range length), and the mixed seed is passed on to
 		// both recursive calls. For the range 10..14 (length 5), a mixed seed of 23 picks 10 + 3 =
 		// 13.
-		int pivot = *(int*)(((int)((uSeed = ((uSeed >> 32 - (int)(uSeed & 31u)) | (uSeed << (int)(uSeed & 31u))) + uSeed + 3u) % (uint)(iRight - iLeft + 1)) + iLeft) * 4 + (nint)pSortBuffer);
+		uSeed = ((uSeed >> 32 - (int)(uSeed & 31u)) | (uSeed << (int)(uSeed & 31u))) + uSeed + 3u;
+		int pivot = pSortBuffer[(int)(uSeed % (uint)(iRight - iLeft + 1)) + iLeft];
 		do
 		{
-			if (*(int*)(left * 4 + (nint)pSortBuffer) < pivot)
+			while (pSortBuffer[left] < pivot)
 			{
-				int next;
-				do
-				{
-					next = left + 1;
-					left = next;
-				}
-				while (*(int*)(next * 4 + (nint)pSortBuffer) < pivot);
+				left++;
 			}
-			if (*(int*)(right * 4 + (nint)pSortBuffer) > pivot)
+			while (pSortBuffer[right] > pivot)
 			{
-				int previous;
-				do
-				{
-					previous = right - 1;
-					right = previous;
-				}
-				while (*(int*)(previous * 4 + (nint)pSortBuffer) > pivot);
+				right--;
 			}
 			// The scans crossed, so partitioning ends without a swap.
 			if (left > right)
 			{
 				break;
 			}
-			int swap = *(int*)(left * 4 + (nint)pSortBuffer);
-			*(int*)(left * 4 + (nint)pSortBuffer) = *(int*)(right * 4 + (nint)pSortBuffer);
-			*(int*)(right * 4 + (nint)pSortBuffer) = swap;
-			int step = left + 1;
-			left = step;
-			step = right - 1;
-			right = step;
+			int swap = pSortBuffer[left];
+			pSortBuffer[left] = pSortBuffer[right];
+			pSortBuffer[right] = swap;
+			left++;
+			right--;
 		}
 		while (left <= right);
 		// Recursion happens only for sides that still hold at least two elements.
@@ -270,28 +243,20 @@ internal partial class Module1
 		{
 			STriInfo* triInfo = pTriInfos;
 			int firstIndex = 0;
-			STriInfo* neighbor;
+			int* neighbor;
 			int edge;
 			do
 			{
 				edge = 0;
-				neighbor = triInfo;
+				neighbor = (int*)triInfo;
 				do
 				{
 					// Edges already linked from the other triangle are skipped.
-					if (*(int*)neighbor == -1)
+					if (*neighbor == -1)
 					{
-						int i0 = *(int*)((firstIndex + edge) * 4 + (nint)piTriListIn);
-						int nextEdge;
-						if (edge < 2)
-						{
-							nextEdge = edge + 1;
-						}
-						else
-						{
-							nextEdge = 0;
-						}
-						int i1 = *(int*)((firstIndex + nextEdge) * 4 + (nint)piTriListIn);
+						int i0 = piTriListIn[firstIndex + edge];
+						int nextEdge = (edge < 2) ? (edge + 1) : 0;
+						int i1 = piTriListIn[firstIndex + nextEdge];
 						int otherFace = 0;
 						int otherFirstIndex = 0;
 						int otherEdge = 0;
@@ -303,20 +268,12 @@ internal partial class Module1
 								otherEdge = 0;
 								while (!found && otherEdge < 3)
 								{
-									int j0 = *(int*)((otherFirstIndex + otherEdge) * 4 + (nint)piTriListIn);
-									int otherNextEdge;
-									if (otherEdge < 2)
-									{
-										otherNextEdge = otherEdge + 1;
-									}
-									else
-									{
-										otherNextEdge = 0;
-									}
+									int j0 = piTriListIn[otherFirstIndex + otherEdge];
+									int otherNextEdge = (otherEdge < 2) ? (otherEdge + 1) : 0;
 									// A match needs the edge in reverse direction, so only
 									// triangles with opposite winding along the shared edge are
 									// joined.
-									if (i0 == *(int*)((otherFirstIndex + otherNextEdge) * 4 + (nint)piTriListIn) && i1 == j0)
+									if (i0 == piTriListIn[otherFirstIndex + otherNextEdge] && i1 == j0)
 									{
 										found = true;
 									}
@@ -333,19 +290,19 @@ internal partial class Module1
 							}
 						}
 						// Both sides are linked, so the other triangle's edge is skipped when its
-						// turn comes. otherFace*18 ints is the 72-byte stride.
+						// turn comes.
 						if (found)
 						{
-							*(int*)neighbor = otherFace;
-							*(int*)((otherFace * 18 + otherEdge) * 4 + (nint)pTriInfos) = face;
+							*neighbor = otherFace;
+							((int*)(pTriInfos + otherFace))[otherEdge] = face;
 						}
 					}
 					edge++;
-					neighbor = (STriInfo*)((nint)neighbor + 4);
+					neighbor++;
 				}
 				while (edge < 3);
 				face++;
-				triInfo = (STriInfo*)((nint)triInfo + 72);
+				triInfo++;
 				firstIndex += 3;
 			}
 			while (face < iNrTrianglesIn);

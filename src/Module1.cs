@@ -349,7 +349,7 @@ internal partial class Module1
 	/// </summary>
 	internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
 	{
-		throw new ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+		throw new ModuleLoadExceptionHandlerException(ModuleLoadException.Nested, innerException, nestedException);
 	}
 
 	internal static void ThrowModuleLoadException(string errorMessage)
@@ -545,7 +545,7 @@ internal partial class Module1
 	{
 		// Records that the increment happened, so Cleanup only undoes an increment that was
 		// actually made.
-		bool flag = false;
+		bool incremented = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
@@ -559,13 +559,13 @@ internal partial class Module1
 			finally
 			{
 				Interlocked.Increment(ref y);
-				flag = true;
+				incremented = true;
 			}
 			dd(languageSupport);
 		}
 		catch (Exception ex)
 		{
-			if (flag)
+			if (incremented)
 			{
 				Cleanup(languageSupport, ex);
 			}
@@ -575,11 +575,11 @@ internal partial class Module1
 		}
 		catch
 		{
-			if (flag)
+			if (incremented)
 			{
 				Cleanup(languageSupport, null);
 			}
-			ThrowModuleLoadException(GetMessage((e*)languageSupport), (Exception)null);
+			ThrowModuleLoadException(GetMessage((e*)languageSupport), null);
 		}
 	}
 
@@ -613,7 +613,7 @@ internal partial class Module1
 	{
 		// The handle starts with a null target. SetMessage later replaces the target without
 		// allocating a new handle.
-		IntPtr handle = (IntPtr)GCHandle.Alloc((object)null);
+		IntPtr handle = (IntPtr)GCHandle.Alloc(null);
 		*(int*)message = handle.ToInt32();
 		return message;
 	}
@@ -691,9 +691,8 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal unsafe static int _initatexit_m()
 	{
-		bool flag = true;
 		int result = 0;
-		if (AcquireDomain() == flag)
+		if (AcquireDomain())
 		{
 			// 128 bytes sized for 32 slots of 4 bytes, with 32 recorded in ap. The stored pointer
 			// is encoded and must be decoded before use.
@@ -711,8 +710,7 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (AcquireDomain() == flag)
+		if (AcquireDomain())
 		{
 			IntPtr table = Marshal.AllocHGlobal(128);
 			__onexitbegin_app_domain = (void**)EncodePointer(table.ToPointer());

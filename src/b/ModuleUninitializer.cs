@@ -65,21 +65,9 @@ internal class ModuleUninitializer : Stack
 			RuntimeHelpers.PrepareConstrainedRegions();
 			// Holding the lock keeps AddHandler from changing the stack while handlers run.
 			Monitor.Enter(@lock, ref lockTaken);
-			IEnumerator enumerator = GetEnumerator();
-			try
+			foreach (EventHandler handler in this)
 			{
-				while (enumerator.MoveNext())
-				{
-					((EventHandler)enumerator.Current).Invoke(source, arguments);
-				}
-			}
-			finally
-			{
-				IDisposable disposable = enumerator as IDisposable;
-				if (disposable != null)
-				{
-					disposable.Dispose();
-				}
+				handler(source, arguments);
 			}
 		}
 		finally

@@ -1,14 +1,5 @@
 using System.Runtime.InteropServices;
 
-namespace System.Runtime.CompilerServices
-{
-	// net48 lacks this attribute; the compiler and Mono only look for it by name.
-	[AttributeUsage(AttributeTargets.Method, Inherited = false)]
-	internal sealed class ModuleInitializerAttribute : Attribute
-	{
-	}
-}
-
 /// <summary>
 /// Native types of the module, opaque and sized like their native layouts.
 /// </summary>
@@ -58,25 +49,4 @@ internal enum __scrt_native_startup_state
 	uninitialized,
 	initializing,
 	initialized
-}
-
-internal partial class Module1
-{
-	/// <summary>
-	/// The module's start: runs the load stages on first use of the assembly.
-	/// </summary>
-	[System.Runtime.CompilerServices.ModuleInitializer]
-	internal unsafe static void InitializeModule()
-	{
-		LanguageSupport languageSupport;
-		ConstructLanguageSupport(&languageSupport);
-		try
-		{
-			InitializeLanguageSupport(&languageSupport);
-		}
-		finally
-		{
-			DestroyLanguageSupport(&languageSupport);
-		}
-	}
 }

@@ -26,7 +26,7 @@ internal partial class Module1
 		}
 		int nrCorners = nrTriangles * 3;
 		int* piTriListIn = (int*)malloc((uint)(nrCorners * 4));
-		STriInfo* pTriInfos = (STriInfo*)malloc((uint)(nrTriangles * 72));
+		STriInfo* pTriInfos = (STriInfo*)malloc((uint)(nrTriangles * sizeof(STriInfo)));
 		float* psTspace = (float*)malloc((uint)(nrCorners * 16));
 		int* pGroups = (int*)malloc((uint)(nrCorners * 16));
 		int* pGroupTriangles = (int*)malloc((uint)(nrCorners * 4));
